@@ -32,6 +32,8 @@ public class PingWorker : BackgroundService
             {
                 _logger.LogInformation("Starting scheduled tasks...");
 
+                await _pingService.Ping(stoppingToken);
+
                 _logger.LogInformation("Scheduled tasks completed successfully.");
             }
             catch (Exception ex)

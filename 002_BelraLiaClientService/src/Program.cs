@@ -79,11 +79,13 @@ public class Program
                 services.AddHostedService<ScannerWorker>();
                 services.AddHostedService<ExecuteWorker>();
                 services.AddHostedService<AutomationStepWorker>();
+                services.AddHostedService<PingWorker>();
                 services.AddTransient<IApiAuthService, Services.ApiAuthService>();
                 services.AddTransient<IApiRepo, Services.ApiRepo>();
                 services.AddTransient<IRunCommandService, Services.RunCommandService>();
                 services.AddTransient<IScannerService, Services.ScannerService>();
                 services.AddTransient<IUpdateService, Services.UpdateService>();
+                services.AddTransient<IPingService, Services.PingService>();
 
                 if (OperatingSystem.IsWindows())
                 {

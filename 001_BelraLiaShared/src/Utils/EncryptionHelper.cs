@@ -8,10 +8,10 @@ namespace BelraLia.Shared.Utils
     public static class EncryptionHelper
     {
         // A fixed 32-byte (256-bit) key.
-        private static readonly byte[] Key = Convert.FromBase64String("<base64-encoded-256-bit-key>");
+        private static readonly byte[] Key = Convert.FromBase64String("0Ke9/rHvADY/3clAUkUh/jmGE/UIXyRmC+AL12HlwvU=");
 
         // A fixed 16-byte (128-bit) IV.
-        private static readonly byte[] IV = Convert.FromBase64String("<base64-encoded-128-bit-iv>");
+        private static readonly byte[] IV = Convert.FromBase64String("VKbVvpBzuu9XAjOBHP4m5A==");
 
         /// <summary>
         /// Encrypts a string using AES encryption and a hardcoded key/IV.

@@ -1,0 +1,6 @@
+namespace BelraLia.Shared.Helpers;
+
+public static class ProductInfo
+{
+	public const string ProductName = "BelraLia";
+}
