@@ -121,7 +121,7 @@ api.MapPut("/AutomationSteps/UpdateStepResult", (StepExecutionResultDTO result) 
 });
 
 api.MapGet("/AutomationSteps/LatestFinalizedOrder/{templateId:guid}", (Guid templateId) =>
-    data.Orders.TryGetValue(templateId, out var order) ? Results.Json(order) : Results.NotFound());
+    data.Orders.TryGetValue(templateId, out var order) ? Results.Json(order) : Results.Content("null", "application/json"));
 
 app.Run();
 

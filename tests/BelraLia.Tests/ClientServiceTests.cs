@@ -131,6 +131,7 @@ public class ClientServiceTests
         api.Routes["GET /api/v1/Clients/AutomationSteps/TaskRunVariables"] = _ => FakeApi.JsonResponse(new[] { new AutomationTaskRunVariableDTO { Name = "Svc", Value = "W3SVC" } });
         api.Routes[$"GET /api/v1/Clients/AutomationSteps/LatestFinalizedOrder/{withOrder}"] = _ =>
             FakeApi.JsonResponse(new AcmeOrderDto { CertificatePem = certPem, PrivateKeyPem = keyPem });
+        api.Routes[$"GET /api/v1/Clients/AutomationSteps/LatestFinalizedOrder/{Guid.Empty}"] = _ => FakeApi.JsonResponse(null);
         api.Routes["PUT /api/v1/Clients/AutomationSteps/UpdateStepResult"] = body =>
         {
             results.Add(JsonSerializer.Deserialize<StepExecutionResultDTO>(body!, FakeApi.Json)!);
@@ -151,7 +152,8 @@ public class ClientServiceTests
             Assert.Equal(JobState.Failed, results[1].Status);
             Assert.StartsWith("WinServiceAction is only supported on Windows.", results[1].Error);
             Assert.Equal(JobState.Failed, results[2].Status);
-            Assert.Contains(Guid.Empty.ToString(), results[2].Error);
+            Assert.StartsWith($"No finalized certificate order for template {Guid.Empty}.", results[2].Error);
+            Assert.Equal(AutomationStepType.CertificateInstall, results[2].StepType);
             Assert.Equal(JobState.Failed, results[3].Status);
             Assert.Contains("Skipping IIS binding update", results[3].Output);
         }

@@ -56,6 +56,7 @@ public class AutomationStepService : IAutomationStepService
                     step?.ExecutionOrder ?? 0,
                     $"Unsupported automation step type: {step?.StepType}")
             };
+            result.StepType = step?.StepType ?? result.StepType;
 
             var reported = await _apiRepo.UpdateStepResult(result);
             _logger.LogInformation("Automation step run {StepRunId} ended {Status}; result reported: {Reported}.", stepRun.StepRunId, result.Status, reported);
