@@ -24,9 +24,10 @@ var dataFile = builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDire
 var data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(dataFile), jsonOptions)!;
 var downloads = builder.Configuration["downloads"];
 
-// The identity endpoint's challenge: the caller must read this file and send its content back.
+// The identity endpoint's challenge: the caller must read this file, in the Arc agent's tokens
+// folder as the client requires, and send its content back.
 var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-var secretFile = Path.Combine(Path.GetTempPath(), $"belralia-stub-{Guid.NewGuid():N}.key");
+var secretFile = Path.Combine(Directory.CreateDirectory("/var/opt/azcmagent/tokens").FullName, $"belralia-stub-{Guid.NewGuid():N}.key");
 File.WriteAllText(secretFile, secret);
 var issuedTokens = new ConcurrentDictionary<string, bool>();
 var stepResults = new ConcurrentDictionary<int, StepExecutionResultDTO>();

@@ -18,6 +18,13 @@ public class ClientServiceTests
     [Fact]
     public async Task ApiAuthService_AnswersTheSecretFileChallengeAndCachesTheToken()
     {
+        // A challenge naming a file outside the Arc tokens folder is not answered with its content.
+        var outside = Path.Combine(Path.GetTempPath(), $"belralia-test-{Guid.NewGuid():N}.key");
+        File.WriteAllText(outside, "test-secret");
+        var refused = new FakeApi { ChallengeFile = outside, TokenLifetime = TimeSpan.FromHours(1) };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refused.CreateClientParts().Auth.GetArcToken());
+        Assert.DoesNotContain(refused.Requests, r => r.Authorization != null);
+
         var api = new FakeApi { TokenLifetime = TimeSpan.FromHours(1) };
         var (auth, _) = api.CreateClientParts();
 

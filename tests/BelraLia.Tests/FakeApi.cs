@@ -19,7 +19,7 @@ public sealed class FakeApi : HttpMessageHandler, IHttpClientFactory
     public const string ResourceId = "/subscriptions/s1/resourceGroups/rg/providers/Microsoft.HybridCompute/machines/test-host";
     public const string TenantId = "5b2d7c4e-1f3a-4b6d-8e9f-0a1b2c3d4e5f";
     private const string Secret = "test-secret";
-    private static readonly string SecretFile = Path.Combine(Path.GetTempPath(), $"belralia-test-{Guid.NewGuid():N}.key");
+    private static readonly string SecretFile = Path.Combine(Directory.CreateDirectory("/var/opt/azcmagent/tokens").FullName, $"belralia-test-{Guid.NewGuid():N}.key");
     // The client caches tokens in a static field, so a token from any fake is honoured.
     private static readonly ConcurrentDictionary<string, bool> IssuedTokens = new();
 
@@ -32,6 +32,7 @@ public sealed class FakeApi : HttpMessageHandler, IHttpClientFactory
 
     /// <summary>Four minutes: inside the client's refresh margin, so such a token is not cached.</summary>
     public TimeSpan TokenLifetime { get; init; } = TimeSpan.FromMinutes(4);
+    public string ChallengeFile { get; init; } = SecretFile;
     public Dictionary<string, Func<string?, HttpResponseMessage>> Routes { get; } = new();
     public ConcurrentQueue<(string Method, string PathAndQuery, string? Body, string? Authorization)> Requests { get; } = new();
 
@@ -61,7 +62,7 @@ public sealed class FakeApi : HttpMessageHandler, IHttpClientFactory
             if (authorization != $"Basic {Secret}")
             {
                 var challenge = new HttpResponseMessage(HttpStatusCode.Unauthorized);
-                challenge.Headers.TryAddWithoutValidation("WWW-Authenticate", $"Basic realm={SecretFile}");
+                challenge.Headers.TryAddWithoutValidation("WWW-Authenticate", $"Basic realm={ChallengeFile}");
                 return challenge;
             }
             return JsonResponse(new { access_token = IssueToken() });

@@ -59,7 +59,7 @@ namespace BelraLia.Client.Service.Helpers
 
                 // ArgumentList quotes each argument separately, so site and host names with spaces
                 // stay single arguments.
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -140,6 +140,10 @@ namespace BelraLia.Client.Service.Helpers
                 logger.LogError(ex, "Unhandled exception in UpdateBindingAsync.");
                 logCallback?.Invoke("Unhandled exception: " + ex.Message);
                 return false;
+            }
+            finally
+            {
+                try { File.Delete(tempScriptPath); } catch { }
             }
         }
     }

@@ -54,11 +54,11 @@ namespace BelraLia.Client.Service.Helpers
                     
                     "long" => long.TryParse(rawValue, out _) ? $"-{name}:{rawValue}" : string.Empty,
                     
-                    "double" => double.TryParse(rawValue, NumberStyles.Any, CultureInfo.InvariantCulture, out _) 
-                        ? $"-{name}:{rawValue}" : string.Empty,
+                    "double" => double.TryParse(rawValue, NumberStyles.Any, CultureInfo.InvariantCulture, out var doubleValue) 
+                        ? $"-{name}:{doubleValue.ToString(CultureInfo.InvariantCulture)}" : string.Empty,
                         
-                    "decimal" => decimal.TryParse(rawValue, NumberStyles.Any, CultureInfo.InvariantCulture, out _) 
-                        ? $"-{name}:{rawValue}" : string.Empty,
+                    "decimal" => decimal.TryParse(rawValue, NumberStyles.Any, CultureInfo.InvariantCulture, out var decimalValue) 
+                        ? $"-{name}:{decimalValue.ToString(CultureInfo.InvariantCulture)}" : string.Empty,
                         
                     "datetime" => useCommandMode 
                         ? $"-{name} \"{EscapePowerShellString(rawValue)}\""

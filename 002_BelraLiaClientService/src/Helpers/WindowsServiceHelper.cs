@@ -39,13 +39,13 @@ public static class WindowsServiceHelper
         UInt32 nServiceType,
         UInt32 nStartType,
         UInt32 nErrorControl,
-        string lpBinaryPathName,
-        string lpLoadOrderGroup,
+        string? lpBinaryPathName,
+        string? lpLoadOrderGroup,
         IntPtr lpdwTagId,
-        string lpDependencies,
-        string lpServiceStartName,
-        string lpPassword,
-        string lpDisplayName);
+        string? lpDependencies,
+        string? lpServiceStartName,
+        string? lpPassword,
+        string? lpDisplayName);
 
     [DllImport("advapi32.dll", EntryPoint = "CloseServiceHandle")]
     private static extern bool CloseServiceHandle(IntPtr hSCObject);
@@ -77,20 +77,20 @@ public static class WindowsServiceHelper
                     _ => SERVICE_DEMAND_START
                 };
 
-                // The type and error-control arguments use SERVICE_NO_CHANGE, so only the start
-                // type is meant to change.
+                // The type and error-control arguments use SERVICE_NO_CHANGE and the strings are
+                // null, so only the start type changes.
                 var success = ChangeServiceConfig(
                     serviceHandle,
                     SERVICE_NO_CHANGE,
                     startType,
                     SERVICE_NO_CHANGE,
-                    string.Empty,
-                    string.Empty,
+                    null,
+                    null,
                     IntPtr.Zero,
-                    string.Empty,
-                    string.Empty,
-                    string.Empty,
-                    string.Empty);
+                    null,
+                    null,
+                    null,
+                    null);
 
                 if (!success)
                 {

@@ -22,6 +22,11 @@ namespace BelraLia.Client.Service.Services
         private static readonly string[] VmTokenApiVersions = ["2018-02-01", "2020-06-01"];
         private static readonly string[] MetadataApiVersions = ["2020-06-01"];
         private static readonly TimeSpan TokenRefreshSkew = TimeSpan.FromMinutes(5);
+        // The Arc agent writes its challenge secrets as .key files of at most 4 KiB into this folder.
+        private static readonly string SecretFileFolder = OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AzureConnectedMachineAgent", "Tokens")
+            : "/var/opt/azcmagent/tokens";
+        private const long MaxSecretFileBytes = 4096;
         private static readonly SemaphoreSlim TokenRefreshLock = new(1, 1);
         private static string? CachedToken;
         private static DateTimeOffset CachedTokenExpiresAtUtc = DateTimeOffset.MinValue;
@@ -205,12 +210,35 @@ namespace BelraLia.Client.Service.Services
                     return new TokenAttemptResult(null, true);
                 }
 
+                secretFilePath = Path.GetFullPath(secretFilePath);
+                if (!string.Equals(Path.GetDirectoryName(secretFilePath), SecretFileFolder,
+                        OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
+                    || !secretFilePath.EndsWith(".key", StringComparison.OrdinalIgnoreCase))
+                {
+                    _logger.LogWarning(
+                        "Token endpoint {Endpoint} requested secret file {SecretFilePath}, which is not a .key file in {SecretFileFolder}.",
+                        candidate.Endpoint,
+                        secretFilePath,
+                        SecretFileFolder);
+                    return new TokenAttemptResult(null, true);
+                }
+
                 if (!File.Exists(secretFilePath))
                 {
                     _logger.LogWarning(
                         "Token endpoint {Endpoint} requested secret file {SecretFilePath}, but the file does not exist.",
                         candidate.Endpoint,
                         secretFilePath);
+                    return new TokenAttemptResult(null, true);
+                }
+
+                if (new FileInfo(secretFilePath).Length > MaxSecretFileBytes)
+                {
+                    _logger.LogWarning(
+                        "Token endpoint {Endpoint} requested secret file {SecretFilePath}, which is larger than {MaxBytes} bytes.",
+                        candidate.Endpoint,
+                        secretFilePath,
+                        MaxSecretFileBytes);
                     return new TokenAttemptResult(null, true);
                 }
 

@@ -110,8 +110,8 @@ namespace BelraLia.Client.Service.Services
                         break;
 
                     case ServiceActionType.Stop:
-                        // Starting and stopping states are not treated as stopped, so Stop is
-                        // still called for them.
+                        // A starting service is still stopped; one already stopping is only
+                        // waited on, as in Restart.
                         if (sc.Status == ServiceControllerStatus.Stopped)
                         {
                             result.Status = JobState.Succeeded;
@@ -119,7 +119,10 @@ namespace BelraLia.Client.Service.Services
                         }
                         else
                         {
-                            sc.Stop();
+                            if (sc.Status != ServiceControllerStatus.StopPending)
+                            {
+                                sc.Stop();
+                            }
                             sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                             result.Status = JobState.Succeeded;
                             result.AddOutput($"Service '{resolvedServiceName}' stopped successfully on '{hostName}'.");
