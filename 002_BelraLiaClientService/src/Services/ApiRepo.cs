@@ -128,10 +128,7 @@ namespace BelraLia.Client.Service.Services
             }
             catch (HttpRequestException ex)
             {
-                logger.LogError(
-                    $"Error calling API endpoint {endpoint}: {ex.Message}",
-                    Array.Empty<object>()
-                );
+                logger.LogError($"Error calling API endpoint {endpoint}: {ex.Message}");
                 throw;
             }
         }
@@ -230,9 +227,9 @@ namespace BelraLia.Client.Service.Services
                     responseBody,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
                 );
-                if (result.TryGetProperty("latestVersionUrl", out var Result))
+                if (result.TryGetProperty("latestVersionUrl", out var latestVersionUrl))
                 {
-                    return Result.GetString();
+                    return latestVersionUrl.GetString();
                 }
                 // Returns null when the property is absent. Every failure path in this method also
                 // ends in null rather than an exception.
@@ -240,10 +237,7 @@ namespace BelraLia.Client.Service.Services
             }
             catch (Exception ex)
             {
-                logger.LogError(
-                    "Error while fetching the latest version: " + ex.Message,
-                    Array.Empty<object>()
-                );
+                logger.LogError("Error while fetching the latest version: " + ex.Message);
                 return null;
             }
         }
@@ -276,7 +270,7 @@ namespace BelraLia.Client.Service.Services
 
                 var responseBody = await response.Content.ReadAsStringAsync(ct);
                 // Enum fields in the reply may arrive as names; the string converter reads them.
-                var Result = JsonSerializer.Deserialize<IEnumerable<AZAgentTaskDTO>>(
+                return JsonSerializer.Deserialize<IEnumerable<AZAgentTaskDTO>>(
                     responseBody,
                     new JsonSerializerOptions
                     {
@@ -284,14 +278,10 @@ namespace BelraLia.Client.Service.Services
                         Converters = { new JsonStringEnumConverter() },
                     }
                 );
-                return Result;
             }
             catch (Exception ex)
             {
-                logger.LogError(
-                    "Error while fetching the latest version: " + ex.Message,
-                    Array.Empty<object>()
-                );
+                logger.LogError("Error while fetching the latest version: " + ex.Message);
                 // Any failure, including a transport error or malformed JSON, gives null rather
                 // than an empty sequence. Callers must check for null.
                 return null;
@@ -464,9 +454,7 @@ namespace BelraLia.Client.Service.Services
             var endpoint = $"api/v1/Clients/AutomationSteps/AppendTaskRunVariables";
             var response = await SendRequestAsync(HttpMethod.Post, endpoint, variables, ct);
 
-            var x = response.IsSuccessStatusCode;
-
-            if (!x)
+            if (!response.IsSuccessStatusCode)
             {
                 logger.LogError("Failed to append global variables");
             }
