@@ -351,17 +351,14 @@ public static class CertificateHelper
 					var sanText = asnEncoded.Format(true);
 
 					// Parse for DNS Name= entries
-					var dnsNames = sanText
+					var dnsNameLine = sanText
 						.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
 						.FirstOrDefault(line => line.Trim().StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase));
 
-					if (!string.IsNullOrWhiteSpace(dnsNames))
+					if (!string.IsNullOrWhiteSpace(dnsNameLine))
 					{
-						var domain = dnsNames;
 						const string prefix = "DNS Name=";
-						domain = domain.Substring(prefix.Length).Trim();
-
-						return domain;
+						return dnsNameLine.Substring(prefix.Length).Trim();
 					}
 				}
 			}

@@ -82,7 +82,6 @@ public static class JwsHelper
 		});
 
 		using var doc = JsonDocument.Parse(jwkJson);
-		var clone = doc.RootElement.Clone(); // must detach from doc before it's disposed
-		return clone;
+		return doc.RootElement.Clone(); // must detach from doc before it's disposed
 	}
 }
