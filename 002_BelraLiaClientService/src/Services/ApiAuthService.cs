@@ -106,8 +106,7 @@ namespace BelraLia.Client.Service.Services
                 string encoded = parts[1].Replace('-', '+').Replace('_', '/');
                 byte[] bytes = Convert.FromBase64String(encoded.PadRight(encoded.Length + (4 - encoded.Length % 4) % 4, '='));
                 var root = JsonDocument.Parse(bytes).RootElement;
-                var tid = root.GetProperty("tid");
-                return tid.GetString();
+                return root.GetProperty("tid").GetString();
             }
             catch (Exception ex)
             {

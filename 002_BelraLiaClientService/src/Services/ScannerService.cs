@@ -293,7 +293,7 @@ public class ScannerService : IScannerService
                     name = modelLine.Split(':', 2).ElementAtOrDefault(1)?.Trim() ?? name;
                 }
 
-                var processCoreKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var physicalCoreKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 string? physicalId = null;
                 string? coreId = null;
 
@@ -309,15 +309,15 @@ public class ScannerService : IScannerService
                     }
                     else if (string.IsNullOrWhiteSpace(line) && physicalId != null && coreId != null)
                     {
-                        processCoreKeys.Add($"{physicalId}:{coreId}");
+                        physicalCoreKeys.Add($"{physicalId}:{coreId}");
                         physicalId = null;
                         coreId = null;
                     }
                 }
 
-                if (processCoreKeys.Count > 0)
+                if (physicalCoreKeys.Count > 0)
                 {
-                    coreCount = processCoreKeys.Count;
+                    coreCount = physicalCoreKeys.Count;
                 }
             }
             catch
